@@ -7,11 +7,9 @@ using System.Threading.Tasks;
 
 namespace Talvovio.Services
 {
-    public enum AiProviderKind { Anthropic, OpenAI, Google, Mistral, Compatible }
-
     public interface ITtsEngine
     {
         Task<List<Pcm>> SynthesizeAsync(IReadOnlyList<string> texts, TtsVoice voice, double rate,
-                                        IProgress<int>? done, CancellationToken ct);
+                                        IProgress<int>? done = null, CancellationToken cancellationToken = default);
     }
 }

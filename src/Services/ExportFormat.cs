@@ -7,5 +7,5 @@ using Talvovio.Models;
 
 namespace Talvovio.Services
 {
-    public enum ExportFormat { Word, PowerPoint, Pdf, Scorm }
+    public enum ExportFormat { Word, PowerPoint, Pdf, Scorm, Markdown }
 }

@@ -451,7 +451,7 @@ public sealed class RecordingSession
         zoom = new AutoZoomController(area,
             settings.ZoomFactor,
             Enum.TryParse<ZoomTrigger>(settings.ZoomTrigger, out var trig) ? trig : ZoomTrigger.Clicks,
-            Enum.TryParse<ZoomCalm>(settings.ZoomCalm, out var calm) ? calm : ZoomCalm.Still,
+            Enum.TryParse<ZoomCalm>(settings.ZoomCalm, out var calm) ? calm : ZoomCalm.Calm,
             vp =>
             {
                 source.SourceRect = new ScreenRect(

@@ -88,20 +88,20 @@ public static class Transcriber
     /// </summary>
     private static async Task<string?> ExtractAudioAsync(string videoPath)
     {
-        var input = await Windows.Storage.StorageFile.GetFileFromPathAsync(videoPath);
-        var temp = await Windows.Storage.StorageFolder
+        var input = await global::Windows.Storage.StorageFile.GetFileFromPathAsync(videoPath);
+        var temp = await global::Windows.Storage.StorageFolder
             .GetFolderFromPathAsync(Path.GetTempPath());
         var output = await temp.CreateFileAsync(
             $"talvovio-{Guid.NewGuid():N}.wav",
-            Windows.Storage.CreationCollisionOption.ReplaceExisting);
+            global::Windows.Storage.CreationCollisionOption.ReplaceExisting);
 
-        var profile = Windows.Media.MediaProperties.MediaEncodingProfile
-            .CreateWav(Windows.Media.MediaProperties.AudioEncodingQuality.Low);
-        profile.Audio = Windows.Media.MediaProperties.AudioEncodingProperties
+        var profile = global::Windows.Media.MediaProperties.MediaEncodingProfile
+            .CreateWav(global::Windows.Media.MediaProperties.AudioEncodingQuality.Low);
+        profile.Audio = global::Windows.Media.MediaProperties.AudioEncodingProperties
             .CreatePcm(16_000, 1, 16);
         profile.Video = null;
 
-        var result = await new Windows.Media.Transcoding.MediaTranscoder()
+        var result = await new global::Windows.Media.Transcoding.MediaTranscoder()
             .PrepareFileTranscodeAsync(input, output, profile);
         if (!result.CanTranscode)
         {

@@ -4,7 +4,7 @@ namespace Talvovio.Services;
 /// the voice's engine name).</summary>
 public static class TtsCatalog
 {
-    public static List<TtsVoice> Voices(string language, AiClient? ai)
+    public static List<TtsVoice> Voices(string language, AiClient? ai = null)
     {
         var subtag = language.Length >= 2 ? language[..2] : "de";
         var list = new List<TtsVoice>();

@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace Talvovio;
+
+public partial class App : Application
+{
+}
