@@ -325,6 +325,7 @@ public partial class BrandingPage : UserControl
         var v = new DrawingVisual();
         using (var dc = v.RenderOpen())
         {
+            dc.DrawImage(BrandingRenderer.RenderBackground(b, layout), new Rect(0, 0, layout.CanvasW, layout.CanvasH));
             dc.DrawImage(mockScreen, new Rect(layout.Video.X, layout.Video.Y, layout.Video.W, layout.Video.H));
             dc.DrawImage(overlay, new Rect(0, 0, layout.CanvasW, layout.CanvasH));
         }
