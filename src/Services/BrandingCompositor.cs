@@ -1,7 +1,6 @@
 using System.Windows.Media.Imaging;
 using global::Windows.Foundation;
 using global::Windows.Media.Editing;
-using global::Windows.Media.MediaProperties;
 using global::Windows.Storage;
 using Talvovio.Models;
 
@@ -22,7 +21,6 @@ public static class BrandingCompositor
         string pristine = Path.Combine(folder, PristineName);
         if (!File.Exists(pristine)) File.Move(videoPath, pristine);
         string background = Path.Combine(folder, "_branding_rahmen.png"), overlay = Path.Combine(folder, "_branding_logo.png");
-        string temp = Path.Combine(folder, "_branding_neu.mp4");
         try
         {
             var clip = await MediaClip.CreateFromFileAsync(await StorageFile.GetFileFromPathAsync(pristine));
@@ -40,26 +38,14 @@ public static class BrandingCompositor
                 new Rect(0, 0, layout.CanvasW, layout.CanvasH), 1.0));
             composition.OverlayLayers.Add(layer);
 
-            var encoding = MediaEncodingProfile.CreateMp4(VideoEncodingQuality.HD1080p);
-            encoding.Video.Width = (uint)layout.CanvasW;
-            encoding.Video.Height = (uint)layout.CanvasH;
-            encoding.Video.FrameRate.Numerator = (uint)Math.Max(1, framerate);
-            encoding.Video.FrameRate.Denominator = 1;
-            encoding.Video.Bitrate = (uint)Math.Clamp(props.Bitrate > 0 ? props.Bitrate * 3 / 2 : 6_000_000, 2_000_000, 16_000_000);
-
-            var target = await (await StorageFolder.GetFolderFromPathAsync(folder)).CreateFileAsync(Path.GetFileName(temp), CreationCollisionOption.ReplaceExisting);
-            var render = composition.RenderToFileAsync(target, MediaTrimmingPreference.Precise, encoding);
-            render.Progress = (_, percent) => progress?.Report(percent / 100.0);
-            var result = await render;
-            if (result != global::Windows.Media.Transcoding.TranscodeFailureReason.None)
-                throw new InvalidOperationException($"Das Branding konnte nicht eingerechnet werden ({result}).");
-            File.Copy(temp, videoPath, overwrite: true);
+            await VideoCutter.RenderMp4Async(composition, videoPath, (uint)layout.CanvasW, (uint)layout.CanvasH, framerate, props.Bitrate,
+                progress, "Das Branding konnte nicht eingerechnet werden");
         }
         finally
         {
             // Ohne Ergebnis bleibt wenigstens das Video ohne Branding an seinem Platz.
             if (!File.Exists(videoPath)) File.Copy(pristine, videoPath);
-            foreach (var scratch in new[] { background, overlay, temp })
+            foreach (var scratch in new[] { background, overlay })
                 try { File.Delete(scratch); } catch { }
         }
     }
