@@ -45,7 +45,7 @@ public sealed class GuideStep : Observable
         string target = string.IsNullOrWhiteSpace(ElementName)
             ? "die markierte Stelle"
             : $"„{ElementName}“" + (string.IsNullOrWhiteSpace(ElementType) ? "" : $" ({ElementType})");
-        string input = IsPassword ? "Ihr Kennwort" : MaskedAs ?? $"„{TypedText}“";
+        string input = IsPassword ? "Ihr Kennwort" : MaskedAs ?? (string.IsNullOrEmpty(TypedText) ? "Text" : $"„{TypedText}“");
         Description = Kind switch
         {
             StepKind.RightClick => $"Klicken Sie mit der rechten Maustaste auf {target}.",

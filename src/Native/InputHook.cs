@@ -87,7 +87,9 @@ public sealed class InputHook : IDisposable
         bool modifier = vk is >= 0x10 and <= 0x12 or >= 0xA0 and <= 0xA5 or 0x5B or 0x5C;
         if (code >= 0 && (wParam == WM_KEYDOWN || wParam == WM_SYSKEYDOWN) && (data.Flags & LLKHF_INJECTED) == 0 && !modifier)
         {
-            var k = new KeyEvent(vk, Down(0x11), Down(0x10), Down(0x12), Down(0x5B) || Down(0x5C));
+            // AltGr (@, €, {} auf deutschen Tastaturen) meldet sich als Strg + Alt: das ist Tippen, kein Kürzel.
+            bool altGr = Down(0xA5) && Down(0xA2);
+            var k = new KeyEvent(vk, Down(0x11) && !altGr, Down(0x10), Down(0x12) && !altGr, Down(0x5B) || Down(0x5C));
             if (KeyFilter?.Invoke(k) == true) return 1;
             KeyDown?.Invoke(k);
         }

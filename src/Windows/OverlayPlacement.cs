@@ -32,9 +32,9 @@ public static class OverlayPlacement
     /// <summary>Das Fenster nimmt beim Anklicken oder Zeigen nicht den Fokus.</summary>
     public static void MakeNoActivate(Window w) => AddExStyle(w, WS_EX_NOACTIVATE | WS_EX_TOOLWINDOW);
 
-    /// <summary>Mausklicks gehen durch das Fenster hindurch an das Fenster darunter.</summary>
-    public static void MakeClickThrough(Window w) =>
-        AddExStyle(w, WS_EX_TRANSPARENT | WS_EX_LAYERED | WS_EX_NOACTIVATE | WS_EX_TOOLWINDOW);
+    /// <summary>Mausklicks gehen durch das Fenster hindurch an das Fenster darunter (<paramref name="on"/> false: wieder nicht).</summary>
+    public static void MakeClickThrough(Window w, bool on = true) =>
+        AddExStyle(w, WS_EX_LAYERED | WS_EX_NOACTIVATE | WS_EX_TOOLWINDOW | (on ? WS_EX_TRANSPARENT : 0), on ? 0 : WS_EX_TRANSPARENT);
 
     /// <summary>Legt das Fenster auf die Fläche, sobald es entsteht, sich zeigt oder die Skalierung wechselt.</summary>
     public static void Pin(Window w, Func<PxRect> area)
@@ -45,9 +45,27 @@ public static class OverlayPlacement
         w.DpiChanged += (_, _) => Place();
     }
 
-    private static void AddExStyle(Window w, long style)
+    /// <summary>
+    /// Macht das Fenster zur durchsichtigen, durchklickbaren Ebene über der Fläche, die mit
+    /// aufgenommen wird (Schwärzung, Tasten, Markierungen).
+    /// </summary>
+    public static void Cover(Window w, PxRect area, string title)
+    {
+        w.WindowStyle = WindowStyle.None;
+        w.AllowsTransparency = true;
+        w.Background = System.Windows.Media.Brushes.Transparent;
+        w.Topmost = true;
+        w.ShowInTaskbar = false;
+        w.ShowActivated = false;
+        w.ResizeMode = ResizeMode.NoResize;
+        w.Title = title;
+        Pin(w, () => area);
+        MakeClickThrough(w);
+    }
+
+    private static void AddExStyle(Window w, long style, long remove = 0)
     {
         nint hwnd = Handle(w);
-        SetWindowLongPtr(hwnd, GWL_EXSTYLE, (nint)((long)GetWindowLongPtr(hwnd, GWL_EXSTYLE) | style));
+        SetWindowLongPtr(hwnd, GWL_EXSTYLE, (nint)(((long)GetWindowLongPtr(hwnd, GWL_EXSTYLE) | style) & ~remove));
     }
 }
