@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using System.Text;
 
 namespace Talvovio.Native;
 
@@ -44,6 +45,23 @@ public static class Win32
     [DllImport("dwmapi.dll")]
     private static extern int DwmGetWindowAttribute(nint hwnd, int attribute, out RECT rect, int size);
 
+    private delegate bool EnumWindowsProc(nint hwnd, nint data);
+
+    [DllImport("user32.dll")]
+    private static extern bool EnumWindows(EnumWindowsProc callback, nint data);
+
+    [DllImport("user32.dll")]
+    private static extern bool IsWindowVisible(nint hwnd);
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+    private static extern int GetWindowText(nint hwnd, StringBuilder text, int max);
+
+    [DllImport("user32.dll")]
+    public static extern bool RegisterHotKey(nint hwnd, int id, uint modifiers, uint vk);
+
+    [DllImport("user32.dll")]
+    public static extern bool UnregisterHotKey(nint hwnd, int id);
+
     [DllImport("user32.dll", SetLastError = true)]
     private static extern bool SetWindowPos(nint hwnd, nint after, int x, int y, int cx, int cy, uint flags);
 
@@ -65,6 +83,21 @@ public static class Win32
     {
         GetWindowThreadProcessId(hwnd, out var pid);
         return pid;
+    }
+
+    /// <summary>Die sichtbaren Hauptfenster anderer Programme mit Titel.</summary>
+    public static List<(nint Handle, string Title)> VisibleWindows()
+    {
+        var list = new List<(nint, string)>();
+        var title = new StringBuilder(256);
+        EnumWindows((hwnd, _) =>
+        {
+            if (IsWindowVisible(hwnd) && GetProcessId(hwnd) != Environment.ProcessId && GetWindowText(hwnd, title, title.Capacity) > 0
+                && !GetVisibleWindowRect(hwnd).IsEmpty)
+                list.Add((hwnd, title.ToString()));
+            return true;
+        }, 0);
+        return list;
     }
 
     /// <summary>Holt ein Fenster ganz nach vorn (oberste Ebene), ohne es zu aktivieren.</summary>
