@@ -38,8 +38,8 @@ public sealed class AppSettings
     public bool ShowKeystrokes { get; set; } = true;
     public bool HighlightClicks { get; set; } = true;
     public bool CursorHalo { get; set; }
-    public string? CursorHaloColor { get; set; }
-    public string? CursorHaloSize { get; set; }
+    public string? CursorHaloColor { get; set; } = "Yellow";
+    public string? CursorHaloSize { get; set; } = "Medium";
     public bool AutoZoom { get; set; }
     public double ZoomFactor { get; set; } = 2.0;
     /// <summary>Name eines ZoomTrigger-Werts.</summary>

@@ -60,7 +60,7 @@ public static class GuideExporter
 body{{margin:0;font:15px/1.55 ""Segoe UI"",system-ui,sans-serif;color:#1c2024;background:#f4f5f8}}
 h1{{margin:0;font-size:24px}}img{{max-width:100%;border:1px solid #e1e3ea;border-radius:8px}}
 .btn{{display:inline-block;font:inherit;border:0;border-radius:8px;padding:9px 16px;cursor:pointer;background:#5b5bd6;color:#fff;font-weight:600;text-decoration:none}}
-.btn.fox{{background:#f0701f}}.btn:disabled{{opacity:.4;cursor:default}}
+.btn.fox{{background:#f0701f}}.btn:disabled{{opacity:.4;cursor:default}}[hidden]{{display:none!important}}
 {css}
 </style></head>";
 
