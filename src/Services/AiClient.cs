@@ -129,7 +129,7 @@ public sealed class AiClient
                 _ => (string?)json?["choices"]?[0]?["message"]?["content"],
             };
         }
-        catch (Exception ex) when (ex is System.Text.Json.JsonException or InvalidOperationException) { }
+        catch (Exception) { }   // kein JSON oder eine andere Form: unten als Fehler gemeldet
         if (string.IsNullOrWhiteSpace(text))
             throw new AiException($"Die Antwort von {ProviderLabel} war leer oder unverständlich. Bitte erneut versuchen.");
         return text;
@@ -204,7 +204,7 @@ public sealed class AiClient
             var text = json?["error"] is JsonObject error ? AiJson.Str(error["message"]) : AiJson.Str(json?["error"] ?? json?["message"] ?? json?["detail"]);
             if (!string.IsNullOrWhiteSpace(text)) return text.Trim();
         }
-        catch (Exception ex) when (ex is System.Text.Json.JsonException or InvalidOperationException) { }
+        catch (Exception) { }   // kein JSON: dann zählt der Text der Antwort selbst
         body = body.Trim();
         return body.Length <= 200 ? body : body[..200] + "…";
     }

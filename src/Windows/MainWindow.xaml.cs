@@ -238,8 +238,9 @@ public partial class MainWindow : Window
 
     private void OnTabChanged(object sender, SelectionChangedEventArgs e)
     {
-        if (e.Source == Tabs && RecordingsTab.IsSelected) LoadRecordings();
-        if (e.Source == Tabs && AiTab.IsSelected) UpdateAiState();
+        if (!IsLoaded || e.Source != Tabs) return;   // auch die Listen im Fenster melden SelectionChanged
+        if (RecordingsTab.IsSelected) LoadRecordings();
+        if (AiTab.IsSelected) UpdateAiState();
     }
 
     private void LoadRecordings()
