@@ -117,7 +117,7 @@ document.querySelectorAll('[data-t]').forEach(a => a.onclick = e => {{ e.prevent
     {
         var steps = p.Steps.OrderBy(s => s.Number)
             .Select(s => new { n = s.Number, text = s.Description, img = s.ImageFile?.Replace('\\', '/') });
-        var texts = new[] { "stepOf", "back", "next", "finish", "allDone", "toGuide" }.ToDictionary(k => k, k => GuideText.T(p, k));
+        var texts = new[] { "stepOf", "back", "next", "finish", "allDone", "again" }.ToDictionary(k => k, k => GuideText.T(p, k));
         return Head(p, @"body{display:flex;flex-direction:column;height:100vh}
 header{display:flex;justify-content:space-between;align-items:center;gap:12px;padding:12px 18px;background:#fff;border-bottom:1px solid #e1e3ea}
 #count{color:#60646c}main{flex:1;overflow:auto;padding:16px 18px;text-align:center}
@@ -125,14 +125,14 @@ header{display:flex;justify-content:space-between;align-items:center;gap:12px;pa
 footer{display:flex;justify-content:space-between;padding:12px 18px;background:#fff;border-top:1px solid #e1e3ea}") + $@"<body>
 <header><h1>{E(p.Title)}</h1><span id=""count""></span></header>
 <main><p id=""text""></p><img id=""shot"" alt=""""></main>
-<footer><button class=""btn"" id=""back""></button><a class=""btn fox"" id=""guide"" href=""anleitung.html"" hidden></a><button class=""btn"" id=""next""></button></footer>
+<footer><button class=""btn"" id=""back""></button><button class=""btn fox"" id=""again"" hidden></button><button class=""btn"" id=""next""></button></footer>
 <script>
 const STEPS = {JsonSerializer.Serialize(steps)};
 const TXT = {JsonSerializer.Serialize(texts)};
 const fmt = (s, ...a) => s.replace(/\{{(\d)\}}/g, (_, n) => a[+n]);
 const $ = id => document.getElementById(id);
 let i = 0;
-$('back').textContent = TXT.back; $('guide').textContent = TXT.toGuide;
+$('back').textContent = TXT.back; $('again').textContent = TXT.again;
 function show() {{
   const s = STEPS[i];
   $('count').textContent = fmt(TXT.stepOf, i + 1, STEPS.length);
@@ -140,14 +140,15 @@ function show() {{
   $('shot').hidden = !s.img; if (s.img) $('shot').src = s.img;
   $('back').disabled = i === 0;
   $('next').textContent = i === STEPS.length - 1 ? TXT.finish : TXT.next;
-  $('next').hidden = false; $('guide').hidden = true;
+  $('next').hidden = false; $('again').hidden = true;
 }}
 function next() {{
   if (i < STEPS.length - 1) {{ i++; show(); return; }}
-  $('text').textContent = TXT.allDone; $('shot').hidden = true; $('next').hidden = true; $('guide').hidden = false;
+  $('text').textContent = TXT.allDone; $('shot').hidden = true; $('next').hidden = true; $('again').hidden = false;
 }}
 function back() {{ if (i > 0) {{ i--; show(); }} }}
 $('next').onclick = next; $('back').onclick = () => {{ if ($('next').hidden) show(); else back(); }};
+$('again').onclick = () => {{ i = 0; show(); }};
 document.onkeydown = e => {{ if (e.key === 'ArrowRight') next(); if (e.key === 'ArrowLeft') back(); }};
 show();
 </script></body></html>";

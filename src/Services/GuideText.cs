@@ -23,7 +23,7 @@ public static class GuideText
         ["next"] = "Weiter",
         ["finish"] = "Fertig",
         ["allDone"] = "🎉 Geschafft! Sie haben alle Schritte durchlaufen.",
-        ["toGuide"] = "Zur Anleitung",
+        ["again"] = "Noch einmal von vorn",
         ["nextStepAfter"] = "Was ist der nächste Schritt nach: „{0}“?",
         ["quiz"] = "Quiz",
         ["evaluate"] = "Auswerten",
