@@ -45,8 +45,11 @@ public static class BrandingRenderer
 
     /// <summary>Der Rahmen: ein Verlauf von Farbe 1 nach Farbe 2 über die ganze Fläche.</summary>
     public static BitmapSource RenderBackground(BrandingProfile b, BrandingLayout l) => Render(l, dc =>
-        dc.DrawRectangle(new LinearGradientBrush(ParseColor(b.Color1, Colors.SlateBlue), ParseColor(b.Color2, Colors.DarkOrange), 35),
-            null, new Rect(0, 0, l.CanvasW, l.CanvasH)));
+        dc.DrawRectangle(Gradient(b), null, new Rect(0, 0, l.CanvasW, l.CanvasH)));
+
+    /// <summary>Der Verlauf der Markenfarben, wie Rahmen sowie Vor- und Abspann ihn zeigen.</summary>
+    public static LinearGradientBrush Gradient(BrandingProfile b) =>
+        new(ParseColor(b.Color1, Colors.SlateBlue), ParseColor(b.Color2, Colors.DarkOrange), 35);
 
     /// <summary>Durchsichtige Fläche mit Logo oder Wasserzeichen und der Fußzeile.</summary>
     public static BitmapSource RenderOverlay(BrandingProfile b, BrandingLayout l) => Render(l, dc =>

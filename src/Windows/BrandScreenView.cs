@@ -31,7 +31,7 @@ public sealed class BrandScreenView : UserControl
 
     public void Show(BrandingProfile b, bool outro, string title)
     {
-        Background = new LinearGradientBrush(BrandingRenderer.ParseColor(b.Color1, Colors.SlateBlue), BrandingRenderer.ParseColor(b.Color2, Colors.DarkOrange), 35);
+        Background = BrandingRenderer.Gradient(b);
         Foreground = new SolidColorBrush(BrandingRenderer.TextColor(b));
         logo.Source = BrandingRenderer.LoadLogo(b.LogoPath);
         logo.Visibility = logo.Source == null ? Visibility.Collapsed : Visibility.Visible;
