@@ -15,6 +15,8 @@ public static class ChapterBuilder
                 if (!string.IsNullOrWhiteSpace(s.AppName) && s.AppName != chapters.LastOrDefault()?.Title)
                     chapters.Add(new ChapterMark { Time = chapters.Count == 0 ? TimeSpan.Zero : s.Time, Title = s.AppName, IsAuto = true });
         }
+        // Eine Marke gleich zu Beginn (wie die erste Überschrift des Drehbuchs) eröffnet die Aufnahme.
+        if (chapters.Count > 0 && chapters[0].Time < TimeSpan.FromSeconds(1.5)) chapters[0].Time = TimeSpan.Zero;
         if (chapters.Count == 0 || chapters[0].Time > TimeSpan.Zero)
             chapters.Insert(0, new ChapterMark { Time = TimeSpan.Zero, Title = "Einleitung", IsAuto = true });
         return chapters;

@@ -137,6 +137,7 @@ public sealed class RecordingSession
             privacyOverlay = new PrivacyOverlayWindow(area);
             privacyOverlay.Show();
             privacy.RegionsChanged += rects => ui.BeginInvoke(() => privacyOverlay?.SetRegions(rects));
+            privacyOverlay.SetRegions(privacy.Current);   // was die erste Suche schon vorher fand
         }
     }
 
@@ -801,6 +802,7 @@ public sealed class RecordingSession
         if (recorder == null || stopping) return;
         SetCameraHidden(true);
         stopping = true;
+        if (steps != null) await steps.CompleteAsync();   // die letzten Schrittbilder, solange Schwärzung und Helfer noch stehen
         CloseHelpers();
         if (branding?.Outro == true && started)
         {

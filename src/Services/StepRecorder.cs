@@ -73,14 +73,9 @@ public sealed class StepRecorder
 
         Enqueue(async () =>
         {
-            await EndTypingAsync();
-            if (doubleClick && steps.LastOrDefault() is { Kind: StepKind.Click } first)
-            {
-                first.Kind = StepKind.DoubleClick;
-                first.Regenerate();
-                return;
-            }
-            var step = new GuideStep { Time = time, Kind = btn == MouseBtn.Right ? StepKind.RightClick : StepKind.Click, AppName = AppName((int)pid) };
+            // Zuerst das Bild, wie der Klick den Bildschirm antrifft; erst danach wird nachgesehen, was dort liegt.
+            using var shot = doubleClick ? null : await CaptureAsync();
+            var step = new GuideStep { Time = time, Kind = btn == MouseBtn.Right ? StepKind.RightClick : StepKind.Click };
             PxRect? bounds = null;
             try
             {
@@ -91,7 +86,15 @@ public sealed class StepRecorder
                 step.WindowTitle = Safe(AutomationElement.FromHandle(hwnd).Current.Name);
             }
             catch (Exception) { }   // nicht lesbar: der Schritt bleibt ohne Namen
-            await AddAsync(step, (x, y), bounds);
+            await EndTypingAsync(shot);
+            if (doubleClick && steps.LastOrDefault() is { Kind: StepKind.Click } first)
+            {
+                first.Kind = StepKind.DoubleClick;
+                first.Regenerate();
+                return;
+            }
+            step.AppName = AppName((int)pid);
+            await AddAsync(step, (x, y), bounds, shot);
         });
     }
 
@@ -131,7 +134,7 @@ public sealed class StepRecorder
     /// <summary>Schließt eine offene Eingabe ab, wartet auf die letzten Bilder und gibt die Schritte zurück.</summary>
     public async Task<List<GuideStep>> CompleteAsync()
     {
-        Enqueue(EndTypingAsync);
+        Enqueue(() => EndTypingAsync());
         Task pending;
         lock (gate) pending = work;
         await pending;
@@ -149,7 +152,7 @@ public sealed class StepRecorder
     }
 
     /// <summary>Die Eingabe wird zum Schritt, sobald das Feld verlassen wird: mit dem Text, der jetzt darin steht.</summary>
-    private async Task EndTypingAsync()
+    private async Task EndTypingAsync(Capture? shot = null)
     {
         var (step, element) = (typing, field);
         (typing, field) = (null, null);
@@ -166,42 +169,64 @@ public sealed class StepRecorder
         }
         PxRect? bounds = null;
         try { bounds = Px(element.Current.BoundingRectangle); } catch (Exception) { }
-        await AddAsync(step, null, bounds);
+        await AddAsync(step, null, bounds, shot);
     }
 
-    private async Task AddAsync(GuideStep step, (int X, int Y)? click, PxRect? element)
+    private async Task AddAsync(GuideStep step, (int X, int Y)? click, PxRect? element, Capture? shot = null)
     {
         step.Number = steps.Count + 1;
         step.Regenerate();
-        try { await ShotAsync(step, click, element); }
+        try { await ShotAsync(step, click, element, shot); }
         catch (Exception ex) { Debug.WriteLine("Kein Schrittbild: " + ex.Message); }
         lock (gate) steps.Add(step);
         StepCountChanged?.Invoke(steps.Count);
     }
 
-    /// <summary>
-    /// Bildschirmfoto der Fläche: geschützte Stellen grau mit Schloss, so als <c>CleanImageFile</c>;
-    /// dazu der rote Kreis am Klickpunkt und der orange Rahmen ums Element als <c>ImageFile</c>.
-    /// </summary>
-    private async Task ShotAsync(GuideStep step, (int X, int Y)? click, PxRect? element)
+    /// <summary>Ein Bildschirmfoto der Fläche mit den geschützten Stellen dieses Moments.</summary>
+    private sealed record Capture(Bitmap Image, PxRect Area, IReadOnlyList<PxRect> Hidden) : IDisposable
+    {
+        public void Dispose() => Image.Dispose();
+    }
+
+    private async Task<Capture?> CaptureAsync()
     {
         var a = area();
-        if (a.IsEmpty) return;
+        if (a.IsEmpty) return null;
         var hidden = masks();
         await beforeCapture();
-        using var shot = new Bitmap(a.W, a.H, PixelFormat.Format32bppRgb);
+        var image = new Bitmap(a.W, a.H, PixelFormat.Format32bppRgb);
         try
         {
-            using var g = Graphics.FromImage(shot);
-            g.CopyFromScreen(a.X, a.Y, 0, 0, shot.Size);
+            using var g = Graphics.FromImage(image);
+            g.CopyFromScreen(a.X, a.Y, 0, 0, image.Size);
+            return new Capture(image, a, hidden);
+        }
+        catch (Exception ex)
+        {
+            // Der Schritt bleibt, nur ohne Bild.
+            image.Dispose();
+            Debug.WriteLine("Kein Schrittbild: " + ex.Message);
+            return null;
         }
         finally { afterCapture(); }
+    }
+
+    /// <summary>
+    /// Bildschirmfoto der Fläche (das schon aufgenommene oder ein neues): geschützte Stellen grau mit Schloss,
+    /// so als <c>CleanImageFile</c>; dazu der rote Kreis am Klickpunkt und der orange Rahmen ums Element als <c>ImageFile</c>.
+    /// </summary>
+    private async Task ShotAsync(GuideStep step, (int X, int Y)? click, PxRect? element, Capture? taken)
+    {
+        using var own = taken == null ? await CaptureAsync() : null;
+        if ((taken ?? own) is not { } capture) return;
+        var a = capture.Area;
+        using var shot = new Bitmap(capture.Image);   // eine Kopie: ein Foto kann zwei Schritten dienen
 
         Directory.CreateDirectory(Path.Combine(folder, "schritte"));
         using (var g = Graphics.FromImage(shot))
         {
             g.SmoothingMode = SmoothingMode.AntiAlias;
-            foreach (var m in hidden) Lock(g, new Rectangle(m.X - a.X, m.Y - a.Y, m.W, m.H));
+            foreach (var m in capture.Hidden) Lock(g, new Rectangle(m.X - a.X, m.Y - a.Y, m.W, m.H));
         }
         step.CleanImageFile = $"schritte/{step.Number:000}_ohne_markierung.png";
         shot.Save(Path.Combine(folder, step.CleanImageFile), ImageFormat.Png);

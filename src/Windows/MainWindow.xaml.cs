@@ -52,7 +52,7 @@ public partial class MainWindow : Window
         (RegionX.Text, RegionY.Text, RegionW.Text, RegionH.Text) = ($"{primary.X}", $"{primary.Y}", $"{primary.W / 2}", $"{primary.H / 2}");
 
         MicCombo.ItemsSource = new[] { new Choice("Kein Mikrofon", null) }
-            .Concat(Recorder.GetSystemAudioCaptureDevices().Select(d => new Choice(d.DeviceName, d.DeviceName))).ToList();
+            .Concat(Recorder.GetSystemAudioCaptureDevices().Select(d => new Choice(d.FriendlyName, d.DeviceName))).ToList();
         Fill(CameraShapeCombo, ("Kreis", "Circle"), ("Rechteck", "Rectangle"));
         Fill(CameraCornerCombo, ("Unten rechts", "BottomRight"), ("Unten links", "BottomLeft"), ("Oben rechts", "TopRight"), ("Oben links", "TopLeft"));
         Fill(CountdownCombo, ("Ohne Countdown", 0), ("3 Sekunden", 3), ("5 Sekunden", 5), ("10 Sekunden", 10));
@@ -150,14 +150,19 @@ public partial class MainWindow : Window
 
     private void OnZoomHotkey(object sender, KeyEventArgs e)
     {
-        e.Handled = true;
         var key = e.Key == Key.System ? e.SystemKey : e.Key;
         var mods = Keyboard.Modifiers;
+        if (key == Key.Tab && (mods & ~ModifierKeys.Shift) == 0) return;   // Tab führt wie überall weiter
+        e.Handled = true;
         var k = new KeyEvent(KeyInterop.VirtualKeyFromKey(key), mods.HasFlag(ModifierKeys.Control), mods.HasFlag(ModifierKeys.Shift),
             mods.HasFlag(ModifierKeys.Alt), mods.HasFlag(ModifierKeys.Windows));
         if (key is Key.Back or Key.Delete) settings.ZoomHotkey = null;
         // Nur Kombinationen und Funktionstasten: ein einzelner Buchstabe würde beim Tippen verschluckt.
-        else if (k.HasCommandModifier || key is >= Key.F1 and <= Key.F24) settings.ZoomHotkey = KeyNames.Combo(k);
+        // Keine Umschalttaste allein und nicht Strg+Umschalt+F6–F12, die der Aufnahme gehören.
+        else if ((k.HasCommandModifier || key is >= Key.F1 and <= Key.F24)
+            && key is not (Key.LeftCtrl or Key.RightCtrl or Key.LeftShift or Key.RightShift or Key.LeftAlt or Key.RightAlt or Key.LWin or Key.RWin)
+            && k is not { Ctrl: true, Shift: true, Alt: false, Win: false, Vk: >= 0x75 and <= 0x7B })
+            settings.ZoomHotkey = KeyNames.Combo(k);
         ZoomHotkeyBox.Text = ZoomHotkeys.Label(settings.ZoomHotkey);
     }
 

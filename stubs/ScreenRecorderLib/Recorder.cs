@@ -127,6 +127,7 @@ public abstract class AudioSourceBase
 public sealed class AudioDevice : AudioSourceBase
 {
     public string DeviceName { get; init; } = "";
+    public string FriendlyName { get; init; } = "";
     public bool IsDefaultDevice { get; init; }
 }
 

@@ -33,6 +33,10 @@ public sealed class RecordingRulesTests
 
         var atZero = ChapterBuilder.Build([new ChapterMark { Time = TimeSpan.Zero, Title = "Los" }], []);
         Assert.Equal("Los", Assert.Single(atZero).Title);
+
+        // the script's first heading fires a moment after the start and opens the recording itself
+        var heading = ChapterBuilder.Build([new ChapterMark { Time = S(0.4), Title = "Anmelden" }, new ChapterMark { Time = S(30), Title = "Speichern" }], []);
+        Assert.Equal([(0.0, "Anmelden"), (30.0, "Speichern")], heading.Select(c => (c.Time.TotalSeconds, c.Title)));
     }
 
     [Fact]
