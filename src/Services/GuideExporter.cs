@@ -39,12 +39,14 @@ public static class GuideExporter
             var cues = p.Transcript.OrderBy(t => t.Start).ToList();
             File.WriteAllText(Path.Combine(p.Folder, SrtName),
                 string.Concat(cues.Select((c, i) => $"{i + 1}\n{Stamp(c.Start, ',')} --> {Stamp(c.End, ',')}\n{c.Text}\n\n")), Utf8);
-            File.WriteAllText(Path.Combine(p.Folder, VttName),
-                "WEBVTT\n\n" + string.Concat(cues.Select(c => $"{Stamp(c.Start, '.')} --> {Stamp(c.End, '.')}\n{c.Text}\n\n")), Utf8);
+            File.WriteAllText(Path.Combine(p.Folder, VttName), Vtt(p), Utf8);
             File.WriteAllText(Path.Combine(p.Folder, TranscriptName),
                 string.Concat(cues.Select(c => $"[{TimeFormat.Short(c.Start)}] {c.Text}\n")), Utf8);
         }
     }
+
+    private static string Vtt(RecordingProject p) =>
+        "WEBVTT\n\n" + string.Concat(p.Transcript.OrderBy(t => t.Start).Select(c => $"{Stamp(c.Start, '.')} --> {Stamp(c.End, '.')}\n{c.Text}\n\n"));
 
     private static string Stamp(TimeSpan t, char comma) =>
         $"{(int)t.TotalHours:00}:{t.Minutes:00}:{t.Seconds:00}{comma}{t.Milliseconds:000}";
@@ -91,8 +93,9 @@ h1{{margin:0;font-size:24px}}img{{max-width:100%;border:1px solid #e1e3ea;border
                 body.Append("</section>");
             }
         }
+        // Die Untertitel stehen in der Seite selbst: Browser laden zu einer file:-Seite keine Spur aus einer Datei daneben.
         string track = p.Transcript.Count > 0
-            ? $"<track kind=\"subtitles\" src=\"{VttName}\" srclang=\"{E(p.Language)}\" label=\"{E(GuideText.T(p, "subtitleLabel"))}\" default>"
+            ? $"<track kind=\"subtitles\" src=\"data:text/vtt;base64,{Convert.ToBase64String(Utf8.GetBytes(Vtt(p)))}\" srclang=\"{E(p.Language)}\" label=\"{E(GuideText.T(p, "subtitleLabel"))}\" default>"
             : "";
 
         return Head(p, @".wrap{max-width:980px;margin:0 auto;padding:24px 18px 60px}

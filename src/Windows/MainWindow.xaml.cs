@@ -79,6 +79,8 @@ public partial class MainWindow : Window
         ZoomHotkeyBox.Text = ZoomHotkeys.Label(settings.ZoomHotkey);
         BrandingEditor.Load(settings);
         BrandingEditor.VideoTitle = () => settings.VideoTitle ?? "";
+        VideoTitleBox.TextChanged += (_, _) => BrandingEditor.RenderPreview();
+        BrandingEditor.ProfileChanged += settings.Save;   // das Überprüfungsfenster liest die Profile von der Platte
         loadingAi = true;
         ProviderCombo.SelectedItem = AiProviders.Get(settings.AiProvider);
         loadingAi = false;
@@ -215,6 +217,7 @@ public partial class MainWindow : Window
         Show();
         Activate();
         LoadRecordings();
+        settings.Save();
         if (project != null) new ReviewWindow(project, autoTranscribe: true) { Owner = this }.Show();
     }
 
@@ -269,6 +272,7 @@ public partial class MainWindow : Window
     private void OnOpenRecording(object sender, MouseButtonEventArgs e)
     {
         if (RecordingList.SelectedItem is not RecordingItem item) return;
+        settings.Save();
         try { new ReviewWindow(RecordingProject.Load(item.Folder)) { Owner = this }.Show(); }
         catch (Exception ex) { MessageBox.Show(this, "Die Aufnahme konnte nicht geöffnet werden:\n" + ex.Message, "Talvovio"); }
     }

@@ -441,7 +441,8 @@ public partial class ReviewWindow : Window
 
     private void OnAiSetup(object sender, RoutedEventArgs e)
     {
-        if (Main != null) Main.ShowAiSettings();
+        // Dieses Fenster bleibt sonst vor seinem Owner: es geht in die Taskleiste, von dort kommt man zurück.
+        if (Main != null) { WindowState = WindowState.Minimized; Main.ShowAiSettings(); }
         else MessageBox.Show(this, "Die KI richten Sie im Hauptfenster unter „KI-Assistent“ ein.", "Talvovio");
     }
 

@@ -1,7 +1,8 @@
 // Stand-in for ScreenRecorderLib (a native Windows screen recorder), which NuGet does not serve
 // on this build machine. It holds only the members that Talvovio's RecordingSession calls and
 // records nothing: it moves through the recorder states and raises the same events, so the
-// session's own flow runs. On Windows the real ScreenRecorderLib package takes its place.
+// session's own flow runs. Every build uses it, on Windows too, until the project reference to it
+// in src/Talvovio.csproj is swapped for the real ScreenRecorderLib package.
 namespace ScreenRecorderLib;
 
 public enum RecorderStatus { Idle, Recording, Paused, Finishing }

@@ -45,7 +45,8 @@ public sealed class ExportTests : IDisposable
             Assert.Contains($"src=\"{s.ImageFile}\"", html);
         }
         Assert.Contains("„Jetzt legen wir ihn an.“", html);
-        Assert.Contains("<track kind=\"subtitles\" src=\"untertitel.vtt\" srclang=\"de\" label=\"Deutsch\" default>", html);
+        var track = System.Text.RegularExpressions.Regex.Match(html, "<track kind=\"subtitles\" src=\"data:text/vtt;base64,([^\"]+)\" srclang=\"de\" label=\"Deutsch\" default>");
+        Assert.Equal(Read("untertitel.vtt"), System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(track.Groups[1].Value)));
         Assert.True(html.IndexOf("Anlegen", StringComparison.Ordinal) < html.IndexOf("Speichern", StringComparison.Ordinal));
         var interactive = Read("mitmachen.html");
         Assert.Contains("schritte/003.png", interactive);
