@@ -639,7 +639,7 @@ public sealed class AiAssistant
         var stepText = new Dictionary<int, (string Text, string Spoken)>();
         string? title = null, intro = null;
         var chapterTitles = new Dictionary<int, string>();
-        var quiz = new List<QuizQuestion>();
+        var quiz = p.Quiz.ToList();
         var narration = new Dictionary<int, string>();
         const int Batch = 25;
 
@@ -689,14 +689,15 @@ public sealed class AiAssistant
                 {
                     if (AiJson.Int(item?["i"]) is not int i || i < 0 || i >= p.Quiz.Count) continue;
                     var source = p.Quiz[i];
+                    if (source.Options.Append(source.Question).Append(source.Explanation ?? "").Any(Sensitive)) continue;
                     var options = (item?["antworten"] as JsonArray ?? []).Select(a => Clean(AiJson.Str(a), 200)).ToList();
                     if (options.Count != source.Options.Count) continue;
-                    quiz.Add(source with
+                    quiz[i] = source with
                     {
-                        Question = Clean(AiJson.Str(item?["frage"]), 300),
+                        Question = Clean(AiJson.Str(item?["frage"]), 300) is { Length: > 0 } q ? q : source.Question,
                         Options = options,
-                        Explanation = Clean(AiJson.Str(item?["erklaerung"]), 300),
-                    });
+                        Explanation = Clean(AiJson.Str(item?["erklaerung"]), 300) is { Length: > 0 } x ? x : source.Explanation,
+                    };
                 }
             }
             if (steps.Count == 0) break;
@@ -718,7 +719,7 @@ public sealed class AiAssistant
                 JsonOnly + "\n{\"saetze\":[{\"i\":0,\"text\":\"…\"}]}";
             var json = await AskJsonAsync(task, data, ct, 12000, role);
             foreach (var item in json?["saetze"] as JsonArray ?? [])
-                if (AiJson.Int(item?["i"]) is int i && idx.Contains(i)
+                if (AiJson.Int(item?["i"]) is int i && idx.Contains(i) && !Sensitive(transcript[i].Text)
                     && Clean(AiJson.Str(item?["text"]), 600) is { Length: > 0 } t)
                     transcript[i] = transcript[i] with { Text = t };
         }
@@ -746,8 +747,8 @@ public sealed class AiAssistant
         var copy = await Task.Run(() => CopyProject(p, lang.Name), ct);
         copy.Language = lang.Code;
         copy.UiText = ui;
-        if (!string.IsNullOrWhiteSpace(title)) copy.Title = title;
-        if (!string.IsNullOrWhiteSpace(intro)) copy.Intro = intro;
+        if (!string.IsNullOrWhiteSpace(title) && !Sensitive(p.Title)) copy.Title = title;
+        if (!string.IsNullOrWhiteSpace(intro) && !Sensitive(p.Intro ?? "")) copy.Intro = intro;
         foreach (var s in copy.Steps)
             if (stepText.TryGetValue(s.Number, out var t) && !Locked(s))
             {
@@ -756,13 +757,13 @@ public sealed class AiAssistant
             }
         var newChapters = copy.Chapters.OrderBy(c => c.Time).ToList();
         foreach (var (i, text) in chapterTitles)
-            if (i < newChapters.Count && text.Length > 0) newChapters[i].Title = text;
+            if (i < newChapters.Count && text.Length > 0 && !Sensitive(newChapters[i].Title)) newChapters[i].Title = text;
         copy.Chapters = newChapters;
         copy.Transcript = transcript;
         if (quiz.Count > 0) copy.Quiz = quiz;
         if (copy.NarrationApplied) NarrationService.Remove(copy); // stimmt mit dem neuen Text nicht überein
         for (int i = 0; i < copy.Narration.Count; i++)
-            if (narration.TryGetValue(i, out var t)) copy.Narration[i].Text = t;
+            if (narration.TryGetValue(i, out var t) && !Sensitive(copy.Narration[i].Text)) copy.Narration[i].Text = t;
         if (!lang.Simple) copy.NarrationVoice = null; // die Vorlesestimme ist sprachabhängig
         copy.Save();
         GuideExporter.ExportAll(copy);

@@ -99,6 +99,7 @@ public sealed class Pcm
     {
         int a = 0, b = Samples.Length - 1;
         while (a < b && Math.Abs(Samples[a]) < threshold) a++;
+        if (Samples.Length == 0 || Math.Abs(Samples[a]) < threshold) return new Pcm([], Rate);   // alles still
         while (b > a && Math.Abs(Samples[b]) < threshold) b--;
 
         int pad = Rate / 50; // 20 ms Luft

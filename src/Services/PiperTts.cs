@@ -152,7 +152,7 @@ public sealed class PiperTts : ITtsEngine
 
         // Speed: piper's length_scale stretches timing (smaller = faster); a power law above
         // 1.0 keeps the voice natural instead of chipmunk-like.
-        double lengthScale = Math.Pow(Math.Clamp(rate, 0.5, 2.0), -1.5);
+        double lengthScale = Math.Pow(Math.Clamp(rate, 0.5, 2.0), -1 / 1.5);
         var temp = Path.Combine(Path.GetTempPath(), "talvovio-piper-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(temp);
         try

@@ -39,7 +39,7 @@ public sealed class PrivacyGuard : IDisposable
         {
             var found = new List<PxRect>();
             try { Scan(found); }
-            catch (Exception) { }   // Fenster, die während der Suche verschwinden
+            catch (Exception) { found.AddRange(current.Except(found)); }   // Fenster, die während der Suche verschwinden: die bisherigen Stellen bleiben
             if (!found.SequenceEqual(current))
             {
                 current = found;

@@ -218,7 +218,14 @@ public partial class BrandingPage : UserControl
         if (current == null) return;
         var copy = current.Clone(current.Name + " (Kopie)");
         if (current.LogoPath != null && System.IO.File.Exists(current.LogoPath))
-            copy.LogoPath = StoreLogo(current.LogoPath, copy.Id);
+        {
+            try { copy.LogoPath = StoreLogo(current.LogoPath, copy.Id); }
+            catch (Exception ex)
+            {
+                MessageBox.Show(Window.GetWindow(this), "Das Logo konnte nicht übernommen werden:\n" + ex.Message, "Talvovio");
+                return;
+            }
+        }
         settings.Brandings.Add(copy);
         FillProfiles(copy.Id);
     }

@@ -128,6 +128,7 @@ public partial class CameraBubbleWindow : Window
             MemoryPreference = MediaCaptureMemoryPreference.Cpu,
             SharingMode = MediaCaptureSharingMode.ExclusiveControl,
         });
+        if (capture is null) return;   // Fenster inzwischen geschlossen, die Kamera ist schon freigegeben
 
         var frameSource = capture.FrameSources.Values
             .Where(s => s.Info.SourceKind == MediaFrameSourceKind.Color)

@@ -14,17 +14,20 @@ public sealed class PrivacyOverlayWindow : Window
     private static readonly Brush Grey = new SolidColorBrush(Color.FromRgb(138, 143, 152));
     private readonly PxRect area;
     private readonly Canvas canvas = new();
+    private IReadOnlyList<PxRect> regions = [];
 
     public PrivacyOverlayWindow(PxRect area)
     {
         this.area = area;
         OverlayPlacement.Cover(this, area, "Schwärzung");
         Content = canvas;
+        DpiChanged += (_, _) => SetRegions(regions);   // die Stellen sind Bildschirmpixel, die Flächen DIP
     }
 
     /// <summary>Die zu schwärzenden Stellen in Bildschirmpixeln.</summary>
     public void SetRegions(IReadOnlyList<PxRect> regions)
     {
+        this.regions = regions;
         canvas.Children.Clear();
         double dpi = VisualTreeHelper.GetDpi(this).DpiScaleX;
         foreach (var r in regions)

@@ -511,7 +511,14 @@ public partial class ReviewWindow : Window
         await RunAi("Die KI verbessert die Anleitung …", async (progress, ct) =>
         {
             var undoSteps = await ImproveWork(progress, ct);
-            var undoMeta = await MetaWork(progress, ct);
+            Action? undoMeta;
+            try { undoMeta = await MetaWork(progress, ct); }
+            catch (Exception ex) when (undoSteps != null)
+            {
+                // Die Schritttexte sind schon überarbeitet: das bleibt rückgängig zu machen.
+                AiStatus.Text = (ex is OperationCanceledException ? "Abgebrochen" : "✗ " + ex.Message) + " – nur die Schritttexte wurden überarbeitet.";
+                return undoSteps;
+            }
             AiStatus.Text = "✓ Automatisch verbessert: Schritttexte, Titel, Einleitung und Kapitel.";
             return undoSteps == null && undoMeta == null ? null : (Action)(() => { undoMeta?.Invoke(); undoSteps?.Invoke(); });
         });
@@ -592,11 +599,12 @@ public partial class ReviewWindow : Window
         await RunAi("Das Drehbuch für die Neuaufnahme wird geschrieben …", async (_, ct) =>
         {
             var script = await ai!.ScriptFromRecordingAsync(project, steps.ToList(), chapters.ToList(), TitleBox.Text, ct);
-            try { Clipboard.SetText(script); } catch { }
+            bool copied = true;
+            try { Clipboard.SetText(script); } catch { copied = false; }
             var applied = Main?.ApplyScript(script, this) ?? false;
             AiStatus.Text = applied
-                ? "✓ Drehbuch übernommen. Beim nächsten Start erscheint es als Teleprompter (Hauptfenster → „Drehbuch“). Es liegt auch in der Zwischenablage."
-                : "Das Drehbuch liegt in der Zwischenablage.";
+                ? "✓ Drehbuch übernommen. Beim nächsten Start erscheint es als Teleprompter (Hauptfenster → „Drehbuch“)." + (copied ? " Es liegt auch in der Zwischenablage." : "")
+                : copied ? "Das Drehbuch liegt in der Zwischenablage." : "✗ Das Drehbuch konnte nicht in die Zwischenablage kopiert werden.";
             return null;
         });
     }

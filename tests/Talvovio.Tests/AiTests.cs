@@ -145,6 +145,7 @@ public sealed class AiTests : IDisposable
         p.Steps.Add(new GuideStep { Number = 1, Description = "Klicken Sie auf „Neu“.", Spoken = "Jetzt neu." });
         p.Chapters.Add(new ChapterMark { Title = "Start" });
         p.Transcript.Add(new TranscriptSegment(TimeSpan.Zero, TimeSpan.FromSeconds(1), "Jetzt neu."));
+        p.Quiz = [new("Was zuerst?", ["Neu", "Löschen"], 0, "Erst anlegen."), new("Was dann?", ["Speichern", "Esc"], 0, "Dann sichern.")];
         p.Save();
         server.Chat(prompt => prompt.Contains("Beschriftungen")
             ? Json(new JsonObject { ["texte"] = new JsonObject { ["stepByStep"] = "Step by step", ["subtitleLabel"] = "English" } })
@@ -154,6 +155,8 @@ public sealed class AiTests : IDisposable
                 {
                     ["titel"] = "Create customers", ["kapitel"] = new JsonArray(new JsonObject { ["i"] = 0, ["text"] = "Start here" }),
                     ["schritte"] = new JsonArray(new JsonObject { ["n"] = 1, ["text"] = "Click „Neu“ (New).", ["gesagt"] = "Now new." }),
+                    // question 0 left out, question 1 without its text
+                    ["quiz"] = new JsonArray(new JsonObject { ["i"] = 1, ["antworten"] = new JsonArray("Save", "Esc"), ["erklaerung"] = "Then save." }),
                 }));
         try
         {
@@ -164,6 +167,8 @@ public sealed class AiTests : IDisposable
             Assert.Equal(("en", "Create customers", "Start here"), (back.Language, back.Title, back.Chapters[0].Title));
             Assert.Equal(("Click „Neu“ (New).", "Now new."), (back.Steps[0].Description, back.Steps[0].Spoken));
             Assert.Equal("Now new.", back.Transcript[0].Text);
+            Assert.Equal([("Was zuerst?", "Neu", "Erst anlegen."), ("Was dann?", "Save", "Then save.")],
+                back.Quiz.Select(q => (q.Question, q.Options[0], q.Explanation)));
             var guide = File.ReadAllText(back.GuidePath);
             Assert.Contains("Step by step", guide);
             Assert.Contains("label=\"English\"", guide);

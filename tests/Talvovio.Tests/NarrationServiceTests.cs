@@ -62,6 +62,46 @@ public sealed class NarrationServiceTests
     }
 
     [Fact]
+    public async Task PiperSpeaksAFasterRateWithAGentlerLengthScale()
+    {
+        // a piper.exe in a private XDG_DATA_HOME that notes its arguments and answers each line with a tone
+        var home = Path.Combine(Path.GetTempPath(), "talvovio-piper-test-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(home);
+        var before = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
+        try
+        {
+            var model = PiperTts.Models[0];
+            var exe = Path.Combine(PiperTts.Folder, PiperTts.Engine, "piper.exe");
+            Directory.CreateDirectory(Path.GetDirectoryName(exe)!);
+            File.WriteAllBytes(Path.Combine(PiperTts.Folder, model.Id + ".onnx"), []);
+            File.WriteAllBytes(Path.Combine(PiperTts.Folder, model.Id + ".onnx.json"), []);
+            File.WriteAllBytes(exe + ".wav", Tone(1).ToWav());
+            File.WriteAllText(exe, """
+                #!/bin/sh
+                echo "$@" > "$0.args"
+                while IFS= read -r line; do
+                  out=${line##*\"output_file\":\"}; out=${out%%\"*}
+                  cp "$0.wav" "$out"; echo "$out"
+                done
+                """);
+            File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+
+            var audio = await new PiperTts().SynthesizeAsync(["Hallo."], new TtsVoice(PiperTts.Engine, model.Id, "", "", "de", 0), 2.0, null, default);
+
+            Assert.Single(audio);
+            var args = File.ReadAllText(exe + ".args").Split(' ');
+            // double speed: shorter, but gentler than half the length
+            Assert.InRange(double.Parse(args[Array.IndexOf(args, "--length_scale") + 1], System.Globalization.CultureInfo.InvariantCulture), 0.51, 0.99);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", before);
+            Directory.Delete(home, true);
+        }
+    }
+
+    [Fact]
     public void MixPlacesEachSegmentAtItsTimeAndKeepsTheVideoLength()
     {
         var a = new PlacedSegment(new NarrationSegment { Text = "a" }, TimeSpan.FromSeconds(0.5), Tone(1, NarrationService.MixRate, 30000));
