@@ -200,8 +200,8 @@ public sealed class AiAssistant
 
             var prompt = task + "\n\nDaten:\n" + data.ToJsonString(DataJson);
             var json = AiJson.Parse(await client.CompleteAsync(Role, prompt, images, KiMaxTokens, ct));
-            var list1 = json?["schritte"] as JsonArray ?? [];
-            foreach (var item in list1)
+            var answers = json?["schritte"] as JsonArray ?? [];
+            foreach (var item in answers)
             {
                 int? n = AiJson.Int(item?["n"]);
                 string text = Clean(AiJson.Str(item?["text"]), 700);
@@ -264,26 +264,26 @@ public sealed class AiAssistant
         string title = Clean(AiJson.Str(json?["titel"]), 80);
         string intro = Clean(AiJson.Str(json?["einleitung"]), 800);
 
-        List<ChapterMark>? chapters2 = null;
+        List<ChapterMark>? suggested = null;
         if (json?["kapitel"] is JsonArray arr && arr.Count > 0)
         {
             if (hasManual)
             {
                 // Eigene Kapitel: nur die Titel verbessern, die Positionen bleiben, wie sie sind.
                 var ordered = chapters.OrderBy(c => c.Time).ToList();
-                chapters2 = ordered
+                suggested = ordered
                     .Select(c => new ChapterMark { Time = c.Time, Title = c.Title, IsAuto = c.IsAuto }).ToList();
                 foreach (var item in arr)
                 {
                     int? i = AiJson.Int(item?["i"]);
                     string t = Clean(AiJson.Str(item?["titel"]), 60);
-                    if (i >= 0 && i < chapters2.Count && t.Length > 0 && !Sensitive(ordered[i!.Value].Title))
-                        chapters2[i!.Value].Title = t;
+                    if (i >= 0 && i < suggested.Count && t.Length > 0 && !Sensitive(ordered[i!.Value].Title))
+                        suggested[i!.Value].Title = t;
                 }
             }
             else
             {
-                chapters2 = [];
+                suggested = [];
                 foreach (var item in arr)
                 {
                     string t = Clean(AiJson.Str(item?["titel"]), 60);
@@ -295,14 +295,14 @@ public sealed class AiAssistant
                         at = TimeSpan.FromSeconds(sec);
                     if (at == null) continue;
                     var time = at.Value < TimeSpan.Zero ? TimeSpan.Zero : at.Value;
-                    if (chapters2.Count > 0 && time <= chapters2[^1].Time) continue;
-                    chapters2.Add(new ChapterMark { Time = time, Title = t, IsAuto = false });
+                    if (suggested.Count > 0 && time <= suggested[^1].Time) continue;
+                    suggested.Add(new ChapterMark { Time = time, Title = t, IsAuto = false });
                 }
-                if (chapters2.Count == 0) chapters2 = null;
-                else chapters2[0].Time = TimeSpan.Zero;
+                if (suggested.Count == 0) suggested = null;
+                else suggested[0].Time = TimeSpan.Zero;
             }
         }
-        return new MetaSuggestion(title.Length > 0 ? title : null, intro.Length > 0 ? intro : null, chapters2);
+        return new MetaSuggestion(title.Length > 0 ? title : null, intro.Length > 0 ? intro : null, suggested);
     }
 
     // --- Beschriftung anklickbarer Elemente -------------------------------------------

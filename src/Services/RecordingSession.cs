@@ -386,11 +386,11 @@ public sealed class RecordingSession
                     StartHelpers();
                     if (intro) ShowIntroAsync();
                 }
-                bar?.SetRecording(false);
+                bar?.SetPaused(false);
                 break;
             case RecorderStatus.Paused:
                 clock.Stop();
-                bar?.SetRecording(true);
+                bar?.SetPaused(true);
                 break;
             case RecorderStatus.Finishing:
                 clock.Stop();

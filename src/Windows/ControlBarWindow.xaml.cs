@@ -50,7 +50,7 @@ public partial class ControlBarWindow
         if (DateTime.Now > toastUntil) StatusText.Text = baseStatus;
     }
 
-    public void SetRecording(bool paused)
+    public void SetPaused(bool paused)
     {
         this.paused = paused;
         PauseBtn.Content = paused ? "\uE768" : "\uE769";  // Play : Pause

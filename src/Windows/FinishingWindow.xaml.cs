@@ -11,12 +11,11 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
 using Drawing = System.Drawing;
-using Imaging = System.Windows.Media.Imaging;
 using Media = System.Windows.Media;
 using Talvovio.Models;
 using Talvovio.Native;
 using Talvovio.Services;
-using VMedia = Windows.Media.Editing.MediaComposition;
+using MediaComposition = Windows.Media.Editing.MediaComposition;
 using Wpf = System.Windows.Media.Imaging;
 
 namespace Talvovio.Windows;
@@ -69,9 +68,9 @@ public partial class FinishingWindow : Window
         var c2 = Readable(BrandingRenderer.ParseColor(branding?.Color2 ?? "#F0701F",
             Media.Color.FromRgb(240, 112, 31)));
 
-        var eased = new Media.LinearGradientBrush(c1, c2, 0);
-        FillBar.Background = eased;
-        PercentText.Foreground = eased;
+        var gradient = new Media.LinearGradientBrush(c1, c2, 0);
+        FillBar.Background = gradient;
+        PercentText.Foreground = gradient;
 
         Edge.Fill = new Media.LinearGradientBrush(new Media.GradientStopCollection
         {
@@ -243,7 +242,7 @@ public partial class FinishingWindow : Window
             var props = clip.GetVideoEncodingProperties();
             var s = Math.Min(1, 1280.0 / Math.Max(1u, props.Width));
 
-            var comp = new VMedia();
+            var comp = new MediaComposition();
             comp.Clips.Add(clip);
             var at = TimeSpan.FromSeconds(Math.Clamp(seconds, 0, Math.Max(0, clip.OriginalDuration.TotalSeconds - 0.2)));
             using var stream = await comp.GetThumbnailAsync(at, (int)(props.Width * s), (int)(props.Height * s),
@@ -256,7 +255,7 @@ public partial class FinishingWindow : Window
 
     static (Wpf.BitmapSource before, Wpf.BitmapSource after) BuildPreview(Wpf.BitmapSource frame, BrandingProfile? branding)
     {
-        var gray = new Imaging.FormatConvertedBitmap(frame, PixelFormats.Gray8, null, 0);
+        var gray = new FormatConvertedBitmap(frame, PixelFormats.Gray8, null, 0);
         gray.Freeze();
         int cw = frame.PixelWidth, ch = frame.PixelHeight;
         var video = new Rect(0, 0, frame.PixelWidth, frame.PixelHeight);

@@ -349,8 +349,8 @@ public partial class NarrationWindow : Window
 
             dialog.StartStep(1);
             CancelBtn.Visibility = Visibility.Collapsed;
-            var banner = NarrationService.Mix(placedSegments, length);
-            await File.WriteAllBytesAsync(Path.Combine(project.Folder, "vertonung.wav"), banner.ToWav());
+            var mixed = NarrationService.Mix(placedSegments, length);
+            await File.WriteAllBytesAsync(Path.Combine(project.Folder, "vertonung.wav"), mixed.ToWav());
             await NarrationService.MixIntoVideoAsync(project, settings.Framerate, new Progress<double>(dialog.Report));
             dialog.CompleteStep(1);
 
