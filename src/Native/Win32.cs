@@ -19,7 +19,7 @@ public static class Win32
         public readonly PxRect ToPx() => new(Left, Top, Right - Left, Bottom - Top);
     }
 
-    private const uint GA_ROOT = 2;
+    public const uint GA_ROOT = 2;
     private const int DWMWA_EXTENDED_FRAME_BOUNDS = 9;
     private const uint SWP_NOSIZE = 0x0001, SWP_NOMOVE = 0x0002, SWP_NOZORDER = 0x0004, SWP_NOACTIVATE = 0x0010;
     private static readonly nint HWND_TOPMOST = -1;

@@ -257,7 +257,7 @@ public sealed class AiAssistant
             "- „titel“: beschreibt die Aufgabe, höchstens 60 Zeichen, z. B. „Neuen Kunden anlegen“. Programmnamen nur, wenn sie zum Verständnis nötig sind.\n" +
             "- „einleitung“: zwei bis drei Sätze für die Zuschauer: was sie lernen und, falls erkennbar, was sie vorher brauchen. Keine Werbesprache.\n" +
             chapterTask + "\n" +
-            "Antworte ausschließlich mit gültigem JSON in genau diesem Format, ohne Text davor oder danach:\n" +
+            JsonOnly + "\n" +
             "{\"titel\":\"…\",\"einleitung\":\"…\",\"kapitel\":[…]}";
 
         var json = await AskJsonAsync(task, data, ct, 6000);
@@ -567,7 +567,7 @@ public sealed class AiAssistant
             "- Namen von Bedienelementen und eingegebene Werte wie in den Daten bzw. auf den Bildern. Geschützte Angaben (" +
             "„[…]“, „die E-Mail-Adresse“, graue Flächen mit Schloss) nie vorlesen oder erraten.\n" +
             "- Keine Zeitangaben, Regieanweisungen, Klammern oder Aufzählungszeichen im gesprochenen Text.\n" +
-            "Antworte ausschließlich mit gültigem JSON in genau diesem Format, ohne Text davor oder danach:\n" +
+            JsonOnly + "\n" +
             "{\"abschnitte\":[{\"start\":0.0,\"text\":\"…\"}]}";
 
         string role = RoleText("Schreibe natürliches, gut sprechbares Deutsch ohne Werbesprache und ohne Füllwörter.");

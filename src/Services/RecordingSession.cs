@@ -545,7 +545,7 @@ public sealed class RecordingSession
     private bool IsVisibleInRecording(nint foreground)
     {
         if (spec.Kind == SourceKind.Window)
-            return Win32.GetAncestor(foreground, 2 /* GA_ROOT */) == spec.WindowHandle;
+            return Win32.GetAncestor(foreground, Win32.GA_ROOT) == spec.WindowHandle;
         var fg = Win32.GetVisibleWindowRect(foreground);
         // Überschneidet sich das Fenster mit der aufgenommenen Fläche?
         return fg.X < area.Right && fg.Right > area.X && fg.Y < area.Bottom && fg.Bottom > area.Y;

@@ -17,7 +17,7 @@ public static class ScormExporter
     public static void Export(RecordingProject p, string zipPath)
     {
         if (File.Exists(zipPath)) File.Delete(zipPath);
-        bool interactive = File.Exists(Path.Combine(p.Folder, "mitmachen.html"));
+        bool interactive = File.Exists(Path.Combine(p.Folder, GuideExporter.InteractiveName));
         using var zip = ZipFile.Open(zipPath, ZipArchiveMode.Create);
         var files = new List<string> { "index.html" };
 
@@ -32,7 +32,7 @@ public static class ScormExporter
         }
 
         AddFile(p.VideoFile);
-        AddFile("mitmachen.html");
+        AddFile(GuideExporter.InteractiveName);
         foreach (var s in p.Steps)
         {
             if (s.ImageFile != null) AddFile(s.ImageFile);
@@ -133,7 +133,7 @@ ol{{list-style:none;padding:0;margin:0}}li{{padding:10px 0;border-bottom:1px sol
 <h1>{E(p.Title)}</h1>
 {(string.IsNullOrWhiteSpace(p.Intro) ? "" : "<p class=\"intro\">" + E(p.Intro.Trim()).Replace("\n", "<br>") + "</p>")}
 <video controls preload=""metadata"" src=""{E(p.VideoFile)}"" id=""video""></video>
-{(interactive ? $"<p><a class=\"btn fox\" href=\"mitmachen.html\" target=\"_blank\">▶ {E(GuideText.T(p, "tryIt"))}</a></p>" : "")}
+{(interactive ? $"<p><a class=\"btn fox\" href=\"{GuideExporter.InteractiveName}\" target=\"_blank\">▶ {E(GuideText.T(p, "tryIt"))}</a></p>" : "")}
 <h2>{E(GuideText.T(p, "stepByStep"))}</h2><div class=""card""><ol>{steps}</ol></div>
 <div id=""quizBox""></div>
 <p><button class=""btn"" id=""done"" style=""display:none"">{E(GuideText.T(p, "markDone"))}</button></p>

@@ -17,7 +17,7 @@ public static class TtsCatalog
     public static ITtsEngine Engine(TtsVoice voice, AiClient? ai) => voice.Engine switch
     {
         PiperTts.Engine => new PiperTts(),
-        "windows" => new WindowsTts(),
+        WindowsTts.Engine => new WindowsTts(),
         CloudTts.Engine when ai != null => new CloudTts(ai),
         _ => throw new InvalidOperationException("Diese Stimme ist nicht verfügbar. Für Anbieter-Stimmen muss die KI eingerichtet sein.")
     };

@@ -85,7 +85,7 @@ public partial class NarrationWindow : Window
     {
         get
         {
-            var original = Path.Combine(project.Folder, "video_ohne_vertonung.mp4");
+            var original = Path.Combine(project.Folder, NarrationService.NoNarrationName);
             return File.Exists(original) ? original : project.VideoPath;
         }
     }
@@ -129,8 +129,8 @@ public partial class NarrationWindow : Window
         var voices = TtsCatalog.Voices(project.Language, client);
         VoiceCombo.ItemsSource = voices;
         VoiceCombo.SelectedItem = voices.FirstOrDefault(v => v.Key == current)
-                                  ?? voices.FirstOrDefault(v => v.Engine == "piper" && v.DownloadBytes == 0)
-                                  ?? voices.FirstOrDefault(v => v.Engine == "windows")
+                                  ?? voices.FirstOrDefault(v => v.Engine == PiperTts.Engine && v.DownloadBytes == 0)
+                                  ?? voices.FirstOrDefault(v => v.Engine == WindowsTts.Engine)
                                   ?? voices.FirstOrDefault();
         if (voices.Count == 0) StatusText.Text = "Für diese Sprache ist keine Stimme verfügbar.";
     }
@@ -173,7 +173,7 @@ public partial class NarrationWindow : Window
     /// <summary>Lädt fehlende Piper-Stimmen erst nach Rückfrage beim Nutzer.</summary>
     private async Task<bool> EnsureVoiceAsync(TtsVoice v)
     {
-        if (v.Engine != "piper") return true;
+        if (v.Engine != PiperTts.Engine) return true;
         var model = PiperTts.Model(v.Id);
         if (PiperTts.EngineInstalled && PiperTts.IsInstalled(model)) return true;
         var missing = new List<string>();
@@ -350,7 +350,7 @@ public partial class NarrationWindow : Window
             dialog.StartStep(1);
             CancelBtn.Visibility = Visibility.Collapsed;
             var mixed = NarrationService.Mix(placedSegments, length);
-            await File.WriteAllBytesAsync(Path.Combine(project.Folder, "vertonung.wav"), mixed.ToWav());
+            await File.WriteAllBytesAsync(Path.Combine(project.Folder, NarrationService.AudioName), mixed.ToWav());
             await NarrationService.MixIntoVideoAsync(project, settings.Framerate, new Progress<double>(dialog.Report));
             dialog.CompleteStep(1);
 

@@ -268,7 +268,7 @@ public partial class ReviewWindow : Window
     private async void OnApplyBranding(object sender, RoutedEventArgs e)
     {
         var choice = (BrandingCombo.SelectedItem as Choice)?.Value as BrandingProfile;
-        var pristine = Path.Combine(project.Folder, "video_ohne_branding.mp4");
+        var pristine = Path.Combine(project.Folder, BrandingCompositor.PristineName);
         BrandingApplyBtn.IsEnabled = false;
 
         // Fortschritt in einem eigenen Dialog mit einzelnen Arbeitsschritten.
@@ -277,8 +277,8 @@ public partial class ReviewWindow : Window
         // Wurde schon nachvertont, wird das Video ohne Vertonung als Grundlage
         // festgehalten, auf Wunsch mit dem Branding versehen und danach die
         // Nachvertonung neu eingemischt.
-        var narration = project.NarrationApplied && File.Exists(Path.Combine(project.Folder, "vertonung.wav"));
-        var videoBeforeNarration = Path.Combine(project.Folder, "video_ohne_vertonung.mp4");
+        var narration = project.NarrationApplied && File.Exists(Path.Combine(project.Folder, NarrationService.AudioName));
+        var videoBeforeNarration = Path.Combine(project.Folder, NarrationService.NoNarrationName);
         if (narration && !File.Exists(pristine) && File.Exists(videoBeforeNarration))
         {
             if (choice == null) narration = false;     // ohne Branding ist das schon das Ergebnis
@@ -658,7 +658,7 @@ public partial class ReviewWindow : Window
     private void OnOpenInteractive(object sender, RoutedEventArgs e)
     {
         // Zuerst speichern, damit Schrittänderungen in der interaktiven Anleitung ankommen.
-        var interactive = Path.Combine(project.Folder, "mitmachen.html");
+        var interactive = Path.Combine(project.Folder, GuideExporter.InteractiveName);
         if (dirty || !File.Exists(interactive))
         {
             Save();
