@@ -180,7 +180,7 @@ public sealed class AiAssistant
                 ["ablauf"] = overview.DeepClone(),
                 ["schritte"] = new JsonArray(part.Select(s =>
                 {
-                    var o = (JsonObject)StepData(s);
+                    var o = StepData(s);
                     o["zeit"] = Time(s.Time);
                     return (JsonNode)o;
                 }).ToArray()),
@@ -230,7 +230,7 @@ public sealed class AiAssistant
             ["dauer"] = Time(p.Duration),
             ["schritte"] = new JsonArray(steps.Select(s =>
             {
-                var o = (JsonObject)StepData(s, false);
+                var o = StepData(s, false);
                 o["zeit"] = Time(s.Time);
                 if (!string.IsNullOrWhiteSpace(s.AppName)) o["programm"] = s.AppName;
                 if (!string.IsNullOrWhiteSpace(s.Spoken)) o["gesagt"] = Safe(s.Spoken);
@@ -477,7 +477,7 @@ public sealed class AiAssistant
             }).ToArray()),
             ["schritte"] = new JsonArray(steps.Select(s =>
             {
-                var o = (JsonObject)StepData(s, false);
+                var o = StepData(s, false);
                 o["zeit"] = Time(s.Time);
                 if (!string.IsNullOrWhiteSpace(s.Spoken)) o["gesagt"] = Safe(s.Spoken);
                 return (JsonNode)o;
@@ -533,7 +533,7 @@ public sealed class AiAssistant
             }).ToArray()),
             ["zeitleiste"] = new JsonArray(steps.OrderBy(s => s.Time).Select(s =>
             {
-                var o = (JsonObject)StepData(s);
+                var o = StepData(s);
                 o["sekunde"] = Seconds(s.Time);
                 return (JsonNode)o;
             }).ToArray()),

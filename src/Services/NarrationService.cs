@@ -181,8 +181,7 @@ public static class NarrationService
 
         var composition = new global::Windows.Media.Editing.MediaComposition();
         composition.Clips.Add(clip);
-        var bg = composition.BackgroundAudioTracks;
-        bg.Add(await global::Windows.Media.Editing.BackgroundAudioTrack.CreateFromFileAsync(await global::Windows.Storage.StorageFile.GetFileFromPathAsync(wav)));
+        composition.BackgroundAudioTracks.Add(await global::Windows.Media.Editing.BackgroundAudioTrack.CreateFromFileAsync(await global::Windows.Storage.StorageFile.GetFileFromPathAsync(wav)));
 
         var profile = global::Windows.Media.MediaProperties.MediaEncodingProfile.CreateMp4(global::Windows.Media.MediaProperties.VideoEncodingQuality.HD1080p);
         profile.Video.Width = Math.Max(2u, videoProps.Width & ~1u);

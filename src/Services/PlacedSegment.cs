@@ -1,5 +1,4 @@
 using Talvovio.Models;
-using Whisper.net;
 
 namespace Talvovio.Services;
 

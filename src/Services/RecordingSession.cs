@@ -326,7 +326,7 @@ public sealed class RecordingSession
             overlays.Add(camImage);
         }
 
-        RecorderOptions options = new()
+        return new RecorderOptions
         {
             SourceOptions = new SourceOptions
             {
@@ -368,7 +368,6 @@ public sealed class RecordingSession
             },
             OverlayOptions = new OverLayOptions { Overlays = overlays },
         };
-        return options;
     }
 
     private void OnStatus(RecorderStatus status)

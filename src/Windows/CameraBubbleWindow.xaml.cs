@@ -327,8 +327,7 @@ public partial class CameraBubbleWindow : Window
     private void PlaceNow()
     {
         var target = Target();
-        double tx = target.X, ty = target.Y, tw = target.W, th = target.H;
-        x = tx; y = ty; w = tw; h = th;
+        x = target.X; y = target.Y; w = target.W; h = target.H;
         Place(target);
         placedOnce = true;
     }
